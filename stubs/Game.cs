@@ -37,7 +37,9 @@ public class LoadingUI : MonoBehaviour
 {
     public static LoadingUI instance;
 
+#pragma warning disable CS0414 // read by the plug-in through reflection
     private bool levelAnimationCompleted;
+#pragma warning restore CS0414
 
     private void Awake() => instance = this;
 
