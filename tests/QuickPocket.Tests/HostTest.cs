@@ -48,7 +48,7 @@ namespace QuickPocket.Tests
 
         private static void LoadPlugin()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "quickpocket-tests-" + Environment.ProcessId);
+            string dir = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, PluginGuid + ".cfg"),
                 "## Settings file\n[General]\nPocketKey = J\nMaxPocketSlots = 3\nPocketCooldown = 0\n\n[HUD]\nHudFadeSeconds = 30\n");
