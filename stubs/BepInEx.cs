@@ -20,20 +20,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public static class Paths
@@ -90,7 +86,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))
@@ -106,8 +101,6 @@ namespace BepInEx.Configuration
                 if (eq > 0) _fileValues[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -148,12 +141,10 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigDescription description, T defaultValue)
         {
             Description = description;
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
 
         /// <summary>A ranged entry keeps its value inside the range.</summary>
         public T Value
@@ -167,11 +158,9 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 
@@ -205,7 +194,7 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get; }
 
-        /// <summary>"H" or "H + LeftControl": the first key is the main key.</summary>
+        /// <summary>"H", or "H + LeftControl" with modifiers: the first key is the main key.</summary>
         internal static KeyboardShortcut Parse(string text)
         {
             return new KeyboardShortcut((KeyCode)Enum.Parse(typeof(KeyCode), text.Split('+')[0].Trim(), true));

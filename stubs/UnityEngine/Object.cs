@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => _instanceId;
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
-
         /// <summary>
         /// Destroys at once (Unity waits for the end of the frame): OnDisable and OnDestroy are
         /// sent, and a GameObject takes its components and children with it.
@@ -96,8 +94,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool _activeSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {

@@ -219,15 +219,19 @@ namespace QuickPocket.Tests
         }
 
         [Fact]
-        public void TakeBack_WithNoSafeSpotKeepsTheItemPocketed()
+        public void TakeBack_RefusedWhileGrabbingOrWithNoSafeSpotKeepsTheItemPocketed()
         {
             Box("Floor", new Vector3(0f, -0.5f, 0f), Vector3.one);
             StartLevel(floor: false);
             PhysGrabObject item = Item("Valuable Vase");
             Press(item);
 
+            Input.SetMouseButton(0, true);
             Press(null);
+            Assert.Equal("QuickPocket: 1/3 | Solte o botao de grab antes de retirar.", Hud);
 
+            Input.SetMouseButton(0, false);
+            Press(null);
             Assert.True(IsHidden(item));
             Assert.Equal("QuickPocket: 1/3 | Sem espaco para soltar aqui.", Hud);
         }
