@@ -219,6 +219,20 @@ namespace QuickPocket.Tests
         }
 
         [Fact]
+        public void TakeBack_SphereTestIgnoresRoomVolumesAndThePlayersOwnColliders()
+        {
+            Box("Room Volume", new Vector3(0.35f, 0.3f, 1.2f), Vector3.one * 0.2f).layer = LayerMask.NameToLayer("RoomVolume");
+            PlayerAvatar player = StartLevel();
+            Box("Hand", new Vector3(-0.35f, 0.3f, 1.2f), Vector3.one * 0.2f).transform.parent = player.transform;
+            PhysGrabObject item = Item("Valuable Vase");
+            Press(item);
+
+            Press(null);
+
+            Assert.Equal("(0.00, 0.20, 1.20)", item.transform.position.ToString());
+        }
+
+        [Fact]
         public void TakeBack_RefusedWhileGrabbingOrWithNoSafeSpotKeepsTheItemPocketed()
         {
             Box("Floor", new Vector3(0f, -0.5f, 0f), Vector3.one);
