@@ -57,10 +57,13 @@ namespace UnityEngine
             return false;
         }
 
+        /// <summary>Half the sides of a box of the given size around this transform, in world units.</summary>
+        internal Vector3 BoxHalfSize(Vector3 size) => Vector3.Scale(size, lossyScale) * 0.5f;
+
         /// <summary>World axis-aligned bounds of a box of the given size around this transform.</summary>
         internal Bounds BoxBounds(Vector3 size)
         {
-            Vector3 half = Vector3.Scale(size, lossyScale) * 0.5f;
+            Vector3 half = BoxHalfSize(size);
             Quaternion r = rotation;
             Vector3 ax = r * Vector3.right, ay = r * Vector3.up, az = r * Vector3.forward;
             var extents = new Vector3(

@@ -77,7 +77,7 @@ namespace UnityEngine
             return !(c.isTrigger && query == QueryTriggerInteraction.Ignore);
         }
 
-        private static Vector3 HalfSize(Collider c) => Vector3.Scale(c.size, c.transform.lossyScale) * 0.5f;
+        private static Vector3 HalfSize(Collider c) => c.transform.BoxHalfSize(c.size);
 
         private static bool SphereOverlaps(Collider c, Vector3 center, float radius)
         {

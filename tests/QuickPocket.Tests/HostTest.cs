@@ -154,9 +154,11 @@ namespace QuickPocket.Tests
                    go.layer == 0 && !go.GetComponent<Rigidbody>().isKinematic;
         }
 
-        protected static bool MarkerShown(PhysGrabObject item) =>
+        protected static SpriteRenderer MarkerSprite(PhysGrabObject item) =>
             UnityEngine.Object.FindObjectsByType<MapValuable>(FindObjectsSortMode.None)
-                .First(m => m.target == item.GetComponent<ValuableObject>()).GetComponent<SpriteRenderer>().enabled;
+                .First(m => m.target == item.GetComponent<ValuableObject>()).GetComponent<SpriteRenderer>();
+
+        protected static bool MarkerShown(PhysGrabObject item) => MarkerSprite(item).enabled;
 
         // ----- The room -----
 

@@ -116,9 +116,5 @@ namespace QuickPocket.Tests
             Assert.False(blip.enabled);
             Assert.False(MarkerShown(item));
         }
-
-        private static SpriteRenderer MarkerSprite(PhysGrabObject item) =>
-            Object.FindObjectsByType<MapValuable>(FindObjectsSortMode.None)
-                .First(m => m.target == item.GetComponent<ValuableObject>()).GetComponent<SpriteRenderer>();
     }
 }
