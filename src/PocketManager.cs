@@ -1380,7 +1380,9 @@ namespace QuickPocket
             // items are dropped along with them.
             foreach (int key in _localPocket)
                 _remoteSnapshots.Remove(key);
-            ClearPendingRequests("ClearLocalPocket", hudReset: true);
+            // The drop requests that death and level change just sent stay pending, so the
+            // master's ACK still restores this client's copy of each item.
+            ClearPendingRequests("ClearLocalPocket", hudReset: true, keepDropRequests: true);
             _localPocket.Clear();
             _snapshots.Clear();
             _singleplayerObjects.Clear();
@@ -1439,8 +1441,8 @@ namespace QuickPocket
             {
                 Vector3 dropPos = deathPos + Vector3.up * 0.5f;
                 // Death drops restore local items at once, 0.5 m above the death point.
-                // Client-hosted items only send a request, and the local pocket is cleared right
-                // after in either case.
+                // Client-hosted items only send a request, which stays pending when the local
+                // pocket is cleared right after, so the master's ACK restores them here.
                 foreach (int key in _localPocket)
                 {
                     // Client-hosted item: o drop precisa vir pelo master via EV_REQUEST_DROP.
@@ -1717,12 +1719,12 @@ namespace QuickPocket
             requests[nonce] = new PendingRequest(nonce, viewID, Time.time, actor, type, "Waiting");
         }
 
-        private void ClearPendingRequests(string reason, bool hudReset)
+        private void ClearPendingRequests(string reason, bool hudReset, bool keepDropRequests = false)
         {
             int actor = SemiFunc.IsMultiplayer() && PhotonNetwork.LocalPlayer != null ? PhotonNetwork.LocalPlayer.ActorNumber : 0;
-            int count = _pendingPocketAcks.Count + _pendingDropAcks.Count;
+            int count = _pendingPocketAcks.Count + (keepDropRequests ? 0 : _pendingDropAcks.Count);
             _pendingPocketAcks.Clear();
-            _pendingDropAcks.Clear();
+            if (!keepDropRequests) _pendingDropAcks.Clear();
             // The message is cleared only when it is the waiting text, so other messages keep
             // showing.
             if (hudReset && _hudActionMessage == "Aguarde...") SetHudMessage("");

@@ -215,6 +215,27 @@ namespace QuickPocket.Tests
         }
 
         [Fact]
+        public void ClientDeath_RestoresItsCopyOfAHostedItemOnTheMastersAck()
+        {
+            PlayerAvatar player = StartAsClient();
+            PhysGrabObject vase = Item("Valuable Vase", viewID: 101);
+            PocketThroughHost(vase);
+            player.transform.position = new Vector3(2f, 0f, -3f);
+
+            player.GetComponent<PlayerHealth>().Death();
+            EngineLoop.Step();
+            SentEvent request = LastSent(74);
+            Assert.Equal("Death", request.Content["reason"]);
+            Assert.True(IsHidden(vase));
+
+            PhotonNetwork.ReceiveEvent(1, 75, Data("vid", 101, "nonce", request.Content["nonce"], "px", 2f, "py", 0.5f, "pz", -3f, "item", "Valuable Vase(Clone)"));
+            EngineLoop.Step();
+
+            Assert.True(IsVisible(vase));
+            Assert.Equal("(2.00, 0.50, -3.00)", vase.transform.position.ToString());
+        }
+
+        [Fact]
         public void HostTakeBack_RestoresNearThePlayersAvatarRepublishesAndAcks()
         {
             StartAsMaster();
