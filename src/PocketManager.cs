@@ -1171,6 +1171,9 @@ namespace QuickPocket
             // and other clients keep a per-actor list that they diff.
             bool isHost = SemiFunc.IsMasterClientOrSingleplayer();
             _remoteHides.TryGetValue(actorNumber, out List<int> oldList);
+            // The master diffs against the items it hosts for this actor instead.
+            if (isHost)
+                oldList = _hostedPockets.TryGetValue(actorNumber, out List<(int viewID, ComponentSnapshot snap)> hostedList) ? hostedList.ConvertAll(e => e.viewID) : null;
             oldList = oldList ?? new List<int>();
             // A null array, which is how a deleted property arrives, is treated as an empty list.
             // Every old ID is then restored.
@@ -1218,8 +1221,17 @@ namespace QuickPocket
                         if (pv != null)
                             RestoreRemoteItem(viewID, pv.gameObject, actorNumber, RestoreMode.Remote, null, "RoomProperties");
                     }
-                    // Master side: cleanup of hostedPockets entries happens in
-                    // HandleHostPocketRequest / HandleHostDropRequest / OnPlayerLeftRoom.
+                    else
+                    {
+                        // Master side: an item the actor no longer lists (death or level change
+                        // without a drop) is restored where it is and leaves hostedPockets.
+                        PhotonView pv = PhotonView.Find(viewID);
+                        if (pv != null)
+                            PocketOperations.RestorePocketedItemState(pv.gameObject, viewID, actorNumber, RestoreMode.HostHosted, null, "RoomProperties", FindHostedSnapshot(actorNumber, viewID));
+                        _hostedPockets[actorNumber].RemoveAll(e => e.viewID == viewID);
+                        if (_hostedPockets[actorNumber].Count == 0)
+                            _hostedPockets.Remove(actorNumber);
+                    }
                 }
             }
             if (!isHost)
@@ -1469,16 +1481,19 @@ namespace QuickPocket
 
         internal void HandleLevelChange()
         {
-            // Guard: skip if the transition was already handled this cycle.
-            if (_hudSuppressedForTransition) return;
-            _hudGeneration++;
-            _managerGeneration          = _hudGeneration;
-            _hudGameplayReady           = false;
-            _hudSuppressedForTransition = true;
-            _runIsLevelTrueStreak       = 0;
-            _loadingAnimDone            = false;
-            _loadingUIWasSeen           = false;
-            QuickPocketPlugin.Log.LogDebug($"[QP:HUDState] gen={_hudGeneration} allowed=false reason=LevelChangeStart");
+            // Guard: the HUD reset is skipped if the transition was already handled this cycle.
+            // The pocket is still dropped or cleared below.
+            if (!_hudSuppressedForTransition)
+            {
+                _hudGeneration++;
+                _managerGeneration          = _hudGeneration;
+                _hudGameplayReady           = false;
+                _hudSuppressedForTransition = true;
+                _runIsLevelTrueStreak       = 0;
+                _loadingAnimDone            = false;
+                _loadingUIWasSeen           = false;
+                QuickPocketPlugin.Log.LogDebug($"[QP:HUDState] gen={_hudGeneration} allowed=false reason=LevelChangeStart");
+            }
             if (_localPocket.Count == 0)
             {
                 EligibilityChecker.ClearCache();

@@ -268,10 +268,11 @@ namespace QuickPocket
                 // The source is stopped but kept enabled, muted and at volume 0.
                 // IsPocketStateConsistent requires enabled, not playing, muted and volume at most
                 // 0.001, so disabling it here would make the check fail.
-                if (a.isPlaying) { a.Stop(); playingStopped++; }
                 // May enable a source that was disabled. The snapshot's original enabled flag is
-                // what restore puts back.
+                // what restore puts back. Enabling comes before the stop, so a play-on-awake source
+                // that starts on enable is stopped too.
                 if (!a.enabled) a.enabled = true;
+                if (a.isPlaying) { a.Stop(); playingStopped++; }
                 // A source counts as already silent only when it is both muted and at volume 0.
                 // For example, mute=true with volume 0.5 still counts toward mutedCount.
                 bool wasMutedAlready = a.mute && a.volume == 0f;

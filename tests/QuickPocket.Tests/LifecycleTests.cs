@@ -56,12 +56,15 @@ namespace QuickPocket.Tests
             Assert.Equal(1, PocketCount);
         }
 
-        [Fact]
-        public void LevelChange_WarnsDropsAtThePlayerAndEmptiesThePocket()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LevelChange_WarnsDropsAtThePlayerAndEmptiesThePocket(bool loadingStarted)
         {
             StartLevel();
             PhysGrabObject vase = Item("Valuable Vase");
             Press(vase);
+            if (loadingStarted) Loading.StartLoading();
 
             new GameObject("Run Manager").AddComponent<RunManager>().ChangeLevel();
 

@@ -285,6 +285,19 @@ namespace QuickPocket.Tests
         }
 
         [Fact]
+        public void Master_RestoresWhatItHostsWhenTheActorEmptiesItsList()
+        {
+            StartAsMaster();
+            PhysGrabObject vase = Item("Valuable Vase", viewID: 101);
+            RequestPocket(101, nonce: 1);
+
+            PhotonNetwork.CurrentRoom.SetCustomProperties(Data("QP_2", new int[0]));
+            EngineLoop.StepSeconds(1.5f);
+
+            Assert.True(IsVisible(vase));
+        }
+
+        [Fact]
         public void Observer_JoiningLateHidesWhatTheRoomHoldsAndViewsSpawnedWithinTenSeconds()
         {
             PhysGrabObject vase = Item("Valuable Vase", viewID: 101);
