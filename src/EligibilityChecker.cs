@@ -159,19 +159,19 @@ namespace QuickPocket
             int itemType = GetItemTypeInt(attrs);
             switch (itemType)
             {
-                case 9:
-                case 15:
-                case 6:
-                case 11:
+                case ItemTypeIds.GUN:
+                case ItemTypeIds.LAUNCHER:
+                case ItemTypeIds.GRENADE:
+                case ItemTypeIds.MINE:
                     info.IsWeapon = true;
                     return;
-                case 7:
+                case ItemTypeIds.MELEE:
                     info.IsMelee = true;
                     return;
-                case 0:
+                case ItemTypeIds.DRONE:
                     info.IsDrone = true;
                     return;
-                case 1:
+                case ItemTypeIds.ORB:
                     info.IsOrb = true;
                     return;
             }
@@ -265,7 +265,7 @@ namespace QuickPocket
             foreach (var behaviour in go.GetComponentsInChildren<Behaviour>(true))
             {
                 if (behaviour == null) continue;
-                string typeName = ((object)behaviour).GetType().Name;
+                string typeName = behaviour.GetType().Name;
                 if (Contains(typeName, "IceSaw") || Contains(typeName, "SawBlade") ||
                     Contains(typeName, "ValuableSaw") || Contains(typeName, "HurtCollider") ||
                     Contains(typeName, "Hazard"))
