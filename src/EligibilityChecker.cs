@@ -323,11 +323,11 @@ namespace QuickPocket
         public bool OriginalDetectCollisions;
         public bool PgoWasEnabled;
         public (Light light, bool wasEnabled)[] ModifiedLights;
-        public (AudioSource src, bool wasEnabled, bool origLoop, bool origPlayOnAwake, float origPitch)[] ModifiedAudioSources;
+        public (AudioSource src, bool wasEnabled, bool wasPlaying, bool origMute, float origVolume)[] ModifiedAudioSources;
         public (ParticleSystem ps, bool wasPlaying)[] ModifiedParticleSystems;
         public TrailRenderer[] ModifiedTrailRenderers;
         public LineRenderer[] ModifiedLineRenderers;
-        public (Behaviour behaviour, bool origEnabled)[] ModifiedMapBehaviours;
+        public (Behaviour behaviour, bool origEnabled)[] ModifiedBehaviours;
         public MapValuable MapValuableMarker;
         public SpriteRenderer MapValuableSpriteRenderer;
     }

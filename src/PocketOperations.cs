@@ -93,7 +93,7 @@ namespace QuickPocket
             snap.ModifiedLineRenderers = go.GetComponentsInChildren<LineRenderer>(true);
             // Behaviours are chosen by type-name substring (see IsSuppressibleBehaviourName). Only
             // those collected here get their enabled flag restored later.
-            snap.ModifiedMapBehaviours = BuildSuppressedBehaviourSnapshot(go);
+            snap.ModifiedBehaviours = BuildSuppressedBehaviourSnapshot(go);
 
             // The marker is a scene object, not a child of the item, so it is found by a
             // scene-wide search and cached in the snapshot. Hide, restore and the consistency
@@ -307,8 +307,8 @@ namespace QuickPocket
             // ---- Behaviours: general suppression by name ----
             int behaviourDisabled = 0;
             int damageCount = 0;
-            var behaviours = snap != null && snap.ModifiedMapBehaviours != null
-                ? snap.ModifiedMapBehaviours
+            var behaviours = snap != null && snap.ModifiedBehaviours != null
+                ? snap.ModifiedBehaviours
                 : BuildSuppressedBehaviourSnapshot(go);
             foreach (var be in behaviours)
             {
@@ -486,9 +486,9 @@ namespace QuickPocket
                 }
 
                 // --- Behaviours: general suppression restore ---
-                if (snap.ModifiedMapBehaviours != null)
+                if (snap.ModifiedBehaviours != null)
                 {
-                    foreach (var (comp, shouldEnable) in snap.ModifiedMapBehaviours)
+                    foreach (var (comp, shouldEnable) in snap.ModifiedBehaviours)
                     {
                         if (comp != null)
                             comp.enabled = shouldEnable;
@@ -531,37 +531,37 @@ namespace QuickPocket
                 // Fallback without snapshot: force everything visible and active
                 if (finalPos.HasValue)
                     go.transform.position = finalPos.Value;
-                foreach (Transform tt in go.GetComponentsInChildren<Transform>(true))
+                foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
                 {
-                    if (tt != null) tt.gameObject.layer = 0;
+                    if (t != null) t.gameObject.layer = 0;
                 }
-                foreach (Renderer rr in go.GetComponentsInChildren<Renderer>(true))
+                foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
                 {
-                    if (rr != null) rr.enabled = true;
+                    if (r != null) r.enabled = true;
                 }
-                foreach (Collider cc in go.GetComponentsInChildren<Collider>(true))
+                foreach (Collider c in go.GetComponentsInChildren<Collider>(true))
                 {
-                    if (cc == null) continue;
-                    cc.enabled = true;
+                    if (c == null) continue;
+                    c.enabled = true;
                     collidersRestoredCount++;
                 }
-                Rigidbody rrb = go.GetComponent<Rigidbody>();
-                if (rrb != null)
+                Rigidbody rb = go.GetComponent<Rigidbody>();
+                if (rb != null)
                 {
-                    rrb.isKinematic = false;
-                    rrb.useGravity = true;
-                    rrb.detectCollisions = true;
-                    rrb.linearVelocity = Vector3.zero;
-                    rrb.angularVelocity = Vector3.zero;
+                    rb.isKinematic = false;
+                    rb.useGravity = true;
+                    rb.detectCollisions = true;
+                    rb.linearVelocity = Vector3.zero;
+                    rb.angularVelocity = Vector3.zero;
                 }
-                foreach (AudioSource aa in go.GetComponentsInChildren<AudioSource>(true))
+                foreach (AudioSource a in go.GetComponentsInChildren<AudioSource>(true))
                 {
-                    if (aa == null) continue;
-                    aa.mute = false;
+                    if (a == null) continue;
+                    a.mute = false;
                     // A volume of 0 is raised to 1 because a hidden source was set to 0. Any other
                     // non-zero volume is left as it is.
-                    if (aa.volume == 0f) aa.volume = 1f;
-                    aa.enabled = true;
+                    if (a.volume == 0f) a.volume = 1f;
+                    a.enabled = true;
                     audioRestored++;
                 }
                 foreach (Behaviour comp in CollectSuppressibleBehaviours(go))
@@ -632,8 +632,8 @@ namespace QuickPocket
                 }
 
             // Check Behaviours: if any modified one is enabled -> inconsistent
-            if (snap.ModifiedMapBehaviours != null)
-                foreach (var (comp, _) in snap.ModifiedMapBehaviours)
+            if (snap.ModifiedBehaviours != null)
+                foreach (var (comp, _) in snap.ModifiedBehaviours)
                     if (comp != null && comp.enabled) return false;
 
             // With no marker found at all, this counts as hidden.
