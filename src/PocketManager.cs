@@ -562,7 +562,7 @@ namespace QuickPocket
                 int ownerActor = (pv != null) ? pv.OwnerActorNr : 0;
                 ComponentSnapshot snap = PocketOperations.SaveSnapshot(pgo, key, ownerActor);
 
-                // Valida snapshot (#7)
+                // Valida snapshot
                 if (!PocketOperations.ValidateSnapshot(snap))
                 {
                     QuickPocketPlugin.Log.LogInfo($"[QuickPocket] Pocket cancelado: snapshot invalido para {info.ItemName}");
@@ -595,7 +595,7 @@ namespace QuickPocket
         }
 
         // -------------------------------------------------------------------
-        // Drop seguro (geometry-safe por ViewID, #625)
+        // Drop seguro (geometry-safe por ViewID)
         // -------------------------------------------------------------------
 
         /// <summary>
@@ -1028,7 +1028,7 @@ namespace QuickPocket
         }
 
         // -------------------------------------------------------------------
-        // Enforcement periodico (#433/#500) — sem travamento (#506/#507)
+        // Enforcement periodico — sem travamento
         // -------------------------------------------------------------------
 
         private void EnforcePocketState()
@@ -1126,7 +1126,7 @@ namespace QuickPocket
 
         /// <summary>
         /// Items pocketed by other remote players remain hidden: re-hides them with the
-        /// cached snapshot when their state deviates. (#500)
+        /// cached snapshot when their state deviates.
         /// </summary>
         private void EnforceRemotePocketState()
         {
@@ -1308,7 +1308,7 @@ namespace QuickPocket
         }
 
         // -------------------------------------------------------------------
-        // Publish Room Properties (SP: no-op total, #281 review)
+        // Publish Room Properties (SP: no-op total)
         // -------------------------------------------------------------------
 
         private string PropKeyForActor(int actor)
@@ -1774,7 +1774,7 @@ namespace QuickPocket
         }
 
         /// <summary>
-        /// Oculta item remoto usando snapshot real (#19, #24).
+        /// Oculta item remoto usando snapshot real.
         /// Salva um snapshot novo e o guarda no cache quando valido.
         /// </summary>
         private void HideRemoteItem(int viewID, GameObject go, int actorNumber, HideMode mode, string reason)
@@ -1788,7 +1788,7 @@ namespace QuickPocket
         }
 
         /// <summary>
-        /// Restaura item remoto usando snapshot cacheado (#20), com posicao final opcional.
+        /// Restaura item remoto usando snapshot cacheado, com posicao final opcional.
         /// Remove snapshot do cache no fim.
         /// </summary>
         private void RestoreRemoteItem(int viewID, GameObject go, int actorNumber, RestoreMode mode, Vector3? finalPos, string reason)
