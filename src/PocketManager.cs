@@ -65,12 +65,12 @@ namespace QuickPocket
         private bool _hasLocalPocketManager = false; // set in Awake
 
         // HUD stabilization for fresh avatars.
-        // _hudGameplayReady: true after RunIsLevel has been true for _HUD_STABLE_FRAMES consecutive
+        // _hudGameplayReady: true after RunIsLevel has been true for HUD_STABLE_FRAMES consecutive
         //   checks AND at least HUD_UNLOCK_MIN_WAIT after the loading animation completed.
         // _cachedRunIsLevel: updated every frame in Update().
         private bool  _hudGameplayReady   = false;
         private bool  _cachedRunIsLevel   = false;
-        private const int _HUD_STABLE_FRAMES = 5;
+        private const int HUD_STABLE_FRAMES = 5;
         private int   _runIsLevelTrueStreak = 0;
         private const float HUD_UNLOCK_MIN_WAIT = 2f; // seconds after animDone before unlocking
 
@@ -287,7 +287,7 @@ namespace QuickPocket
                     $"[QP:HUDState] gen={_hudGeneration} loadingAnimDone=true reason=Fallback");
             }
 
-            // Unlock HUD after RunIsLevel stays true for _HUD_STABLE_FRAMES consecutive checks,
+            // Unlock HUD after RunIsLevel stays true for HUD_STABLE_FRAMES consecutive checks,
             // AND at least HUD_UNLOCK_MIN_WAIT has elapsed since the animation completed.
             if (_hudSuppressedForTransition)
             {
@@ -301,7 +301,7 @@ namespace QuickPocket
                     // frame resets it to 0, so a single true RunIsLevel frame during a transition
                     // cannot unlock the HUD.
                     _runIsLevelTrueStreak++;
-                    if (_runIsLevelTrueStreak >= _HUD_STABLE_FRAMES)
+                    if (_runIsLevelTrueStreak >= HUD_STABLE_FRAMES)
                     {
                         _hudSuppressedForTransition = false;
                         _hudGameplayReady           = true;
@@ -649,7 +649,7 @@ namespace QuickPocket
             float dropAnchorY = cam != null
                 ? (cam.transform.position.y - 0.6f)
                 : playerPos.y + 0.7f;
-            Vector3 floorAnchor = new Vector3(playerPos.x, dropAnchorY, playerPos.z);
+            Vector3 pathAnchor = new Vector3(playerPos.x, dropAnchorY, playerPos.z);
             // The player's floor is found with a cast of up to 3 m from 0.1 m above the feet. When
             // nothing is hit, the feet height is used as the reference for the floor-delta gate.
             float playerFloorY = Physics.Raycast(
@@ -727,11 +727,11 @@ namespace QuickPocket
 
                 // --- GATE 6: Caminho direto do player ate a posicao do item (SphereCast) ---
                 // Evita drop atravessar a propria parede/obstaculo entre player e item.
-                Vector3 pathDir = new Vector3(candidate.x, floorAnchor.y, candidate.z) - floorAnchor;
+                Vector3 pathDir = new Vector3(candidate.x, pathAnchor.y, candidate.z) - pathAnchor;
                 // The path test is skipped when the candidate is within 0.05 m horizontally,
                 // because SphereCast needs a non-zero direction.
                 float pathDist = pathDir.magnitude;
-                if (pathDist > 0.05f && Physics.SphereCast(floorAnchor, DROP_SPHERE_R, pathDir.normalized, out _, pathDist, mask, QueryTriggerInteraction.Ignore))
+                if (pathDist > 0.05f && Physics.SphereCast(pathAnchor, DROP_SPHERE_R, pathDir.normalized, out _, pathDist, mask, QueryTriggerInteraction.Ignore))
                 {
                     QuickPocketPlugin.Log.LogDebug($"[QP:SafeDrop] ang={ang:F0} gate=GATE6 result=FAIL reason=WallBlocked");
                     continue;
@@ -1546,7 +1546,7 @@ namespace QuickPocket
             // Stale-instance guard.
             if (_managerGeneration != _hudGeneration)                            return false;
             if (_hudSuppressedForTransition)                                     return false;
-            // HUD unlocks only after _HUD_STABLE_FRAMES consecutive RunIsLevel()==true frames.
+            // HUD unlocks only after HUD_STABLE_FRAMES consecutive RunIsLevel()==true frames.
             if (!_hudGameplayReady)                                              return false;
             // Defense-in-depth: ensure the run is currently a level run.
             if (!_cachedRunIsLevel)                                              return false;
