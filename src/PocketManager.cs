@@ -326,7 +326,7 @@ namespace QuickPocket
             }
 
             // --- Tecla de pocket ---
-            if (UnityEngine.Input.GetKeyDown(QuickPocketPlugin.PocketKey.Value.MainKey))
+            if (Input.GetKeyDown(QuickPocketPlugin.PocketKey.Value.MainKey))
                 HandlePocketKey();
         }
 
@@ -704,13 +704,12 @@ namespace QuickPocket
                 }
 
                 // Ponto final do item: DROP_ITEM_HEIGHT acima do chao.
-                Vector3 candidateSphere = new Vector3(ringCenterFlat.x, groundHit.point.y + DROP_ITEM_HEIGHT, ringCenterFlat.z);
-                Vector3 candidate = candidateSphere;
+                Vector3 candidate = new Vector3(ringCenterFlat.x, groundHit.point.y + DROP_ITEM_HEIGHT, ringCenterFlat.z);
 
                 // --- GATE 4: Esfera do item nao presa (OverlapSphere com paredes/teto) ---
                 // Origem do teste: colado no chao (raio + epsilon acima da superficie),
                 // pra barrar o item entrar apoiado em geometria vertical.
-                Vector3 sphereTestCenter = new Vector3(candidateSphere.x, groundHit.point.y + DROP_SPHERE_R + 0.02f, candidateSphere.z);
+                Vector3 sphereTestCenter = new Vector3(candidate.x, groundHit.point.y + DROP_SPHERE_R + 0.02f, candidate.z);
                 if (!IsDropSphereClear(sphereTestCenter, DROP_SPHERE_R, mask, player, grabbedGo, out string blockerName))
                 {
                     QuickPocketPlugin.Log.LogDebug($"[QP:SafeDrop] ang={ang:F0} gate=GATE4 result=FAIL reason=SphereFull blocker={blockerName ?? "?"}");
@@ -1284,7 +1283,7 @@ namespace QuickPocket
 
             ReadHostLimit();
 
-            if (!Photon.Pun.PhotonNetwork.InRoom)
+            if (!PhotonNetwork.InRoom)
                 return;
             int localActor = PhotonNetwork.LocalPlayer.ActorNumber;
             Hashtable props = PhotonNetwork.CurrentRoom.CustomProperties;
@@ -1322,11 +1321,11 @@ namespace QuickPocket
             if (!PhotonNetwork.InRoom) return;
             if (!QuickPocketPlugin.SyncPocketState.Value) return;
 
-            int actor = Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber;
+            int actor = PhotonNetwork.LocalPlayer.ActorNumber;
             // The whole pocket is sent as a single int[] under this actor's key, so a peer always
             // receives the full set.
             Hashtable props = new Hashtable { { PropKeyForActor(actor), _localPocket.ToArray() } };
-            Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(props);
+            PhotonNetwork.CurrentRoom.SetCustomProperties(props);
         }
 
         // -------------------------------------------------------------------
@@ -1382,11 +1381,11 @@ namespace QuickPocket
         {
             if (publishToRoom && SemiFunc.IsMultiplayer() && PhotonNetwork.InRoom)
             {
-                int actor = Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber;
+                int actor = PhotonNetwork.LocalPlayer.ActorNumber;
                 // A zero-length array clears the actor's list for peers, who then restore every
                 // item from this actor.
                 Hashtable props = new Hashtable { { PropKeyForActor(actor), new int[0] } };
-                Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(props);
+                PhotonNetwork.CurrentRoom.SetCustomProperties(props);
             }
             // This runs before the clear so the cached remote snapshots of the local client-hosted
             // items are dropped along with them.
@@ -1460,7 +1459,7 @@ namespace QuickPocket
                     // Client-hosted item: o drop precisa vir pelo master via EV_REQUEST_DROP.
                     if (_clientHostedItems.Contains(key))
                     {
-                        if (SemiFunc.IsMultiplayer() && Photon.Pun.PhotonNetwork.InRoom)
+                        if (SemiFunc.IsMultiplayer() && PhotonNetwork.InRoom)
                             SendHostedDropRequest(key, deathPos, "Death", trackPending: true);
                     }
                     else
@@ -1510,7 +1509,7 @@ namespace QuickPocket
                     // Item hosted no master client — envia drop request; o master restaura.
                     if (_clientHostedItems.Contains(key))
                     {
-                        if (SemiFunc.IsMultiplayer() && Photon.Pun.PhotonNetwork.InRoom)
+                        if (SemiFunc.IsMultiplayer() && PhotonNetwork.InRoom)
                             SendHostedDropRequest(key, dropPos, "LevelChange", trackPending: true);
                     }
                     else
@@ -2005,26 +2004,20 @@ namespace QuickPocket
 
             // Prefere a posicao atual do avatar; cai para a posicao enviada pelo cliente.
             Vector3 playerPos = TryGetPositionByActorNumber(senderActor, out bool actorFound);
-            Vector3 rawPos;
             Vector3 dropBase;
             bool clientPosProvided = data.ContainsKey("cpx");
             if (clientPosProvided)
             {
-                float cx = (float)data["cpx"];
-                float cy = (float)data["cpy"];
-                float cz = (float)data["cpz"];
-                Vector3 clientPos = new Vector3(cx, cy, cz);
+                Vector3 clientPos = new Vector3((float)data["cpx"], (float)data["cpy"], (float)data["cpz"]);
                 // The avatar position seen on the host wins over the position the client sent. The
                 // client's position is used only when no avatar with that actor number is found.
-                rawPos = actorFound ? playerPos : clientPos;
+                dropBase = actorFound ? playerPos : clientPos;
                 QuickPocketPlugin.Log.LogInfo($"[QP:MP] host resolve actor={senderActor} avatarFound={actorFound} avatarPos={playerPos:F2} reqPos={clientPos:F2} dist={Vector3.Distance(playerPos, clientPos):F2} base={(actorFound ? "RemoteAvatar" : "RequestFallback")}");
-                dropBase = rawPos;
             }
             else
             {
-                rawPos = playerPos;
+                dropBase = playerPos;
                 QuickPocketPlugin.Log.LogInfo($"[QP:MP] host resolve actor={senderActor} avatarFound={actorFound} avatarPos={playerPos:F2} base=AvatarOnly");
-                dropBase = rawPos;
             }
 
             // Offset de altura acima da base.
@@ -2057,15 +2050,13 @@ namespace QuickPocket
             if (list.Count == 0)
                 _hostedPockets.Remove(senderActor);
 
-            ComponentSnapshot propsSnap = snap;
-
             int[] viewIDs = _hostedPockets.ContainsKey(senderActor) ? Array.ConvertAll(_hostedPockets[senderActor].ToArray(), e => e.viewID) : new int[0];
             Hashtable props = new Hashtable { { PropKeyForActor(senderActor), viewIDs.Length > 0 ? viewIDs : null } };
             PhotonNetwork.CurrentRoom.SetCustomProperties(props);
 
-            Hashtable ackData = new Hashtable { { "vid", viewID }, { "nonce", nonce }, { "px", dropPos.x }, { "py", dropPos.y }, { "pz", dropPos.z }, { "item", propsSnap.ItemName } };
+            Hashtable ackData = new Hashtable { { "vid", viewID }, { "nonce", nonce }, { "px", dropPos.x }, { "py", dropPos.y }, { "pz", dropPos.z }, { "item", snap.ItemName } };
             PhotonNetwork.RaiseEvent(EV_ACK_DROP, ackData, opts, SendOptions.SendReliable);
-            QuickPocketPlugin.Log.LogInfo($"[QP:MP] host drop actor={senderActor} viewID={viewID} item={propsSnap.ItemName} pos={dropPos:F2} result=OK");
+            QuickPocketPlugin.Log.LogInfo($"[QP:MP] host drop actor={senderActor} viewID={viewID} item={snap.ItemName} pos={dropPos:F2} result=OK");
         }
 
         private void HandleClientPocketAck(Hashtable data)
@@ -2135,7 +2126,7 @@ namespace QuickPocket
 
             PhotonView pv = PhotonView.Find(viewID);
             if (pv != null && pv.gameObject != null)
-                RestoreRemoteItem(viewID, pv.gameObject, PhotonNetwork.LocalPlayer.ActorNumber, RestoreMode.OwnerAck, hasFinal ? (Vector3?)final : null, "ACK_DROP");
+                RestoreRemoteItem(viewID, pv.gameObject, PhotonNetwork.LocalPlayer.ActorNumber, RestoreMode.OwnerAck, hasFinal ? final : null, "ACK_DROP");
             else
                 _remoteSnapshots.Remove(viewID);
 
@@ -2220,7 +2211,6 @@ namespace QuickPocket
 
         private static Vector3 GetPositionByActorNumber(int actorNumber)
         {
-            bool _;
             return TryGetPositionByActorNumber(actorNumber, out _);
         }
 
@@ -2236,7 +2226,7 @@ namespace QuickPocket
                 QuickPocketPlugin.Log.LogDebug($"[QuickPocket] Limite recalculado apos update: {_cachedEffectiveLimit}");
             }
 
-            int localActorNr = Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber : -1;
+            int localActorNr = PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.ActorNumber : -1;
             foreach (object key in changedProps.Keys)
             {
                 string keyStr = key as string;
@@ -2306,7 +2296,7 @@ namespace QuickPocket
 
             // Limpar Room Properties desse ator.
             Hashtable props = new Hashtable { { PropKeyForActor(actor), null } };
-            Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(props);
+            PhotonNetwork.CurrentRoom.SetCustomProperties(props);
         }
 
         public void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient) { }
